@@ -25,6 +25,7 @@ namespace GALREVAN.SFarmService.Business
         private readonly DateTimeConverter _dateTimeConverter;
         private readonly IDeviceService _deviceService;
         private readonly IEventService _eventService;
+        private readonly IConfiguration _configuration;
         /// <summary>
         /// One HttpClient shared by all instances, since the service itself is scoped and recreated
         /// per request.
@@ -36,6 +37,7 @@ namespace GALREVAN.SFarmService.Business
             _deviceService = deviceService;
             _cacheService = cacheService;
             _eventService = eventService;
+            _configuration = configuration;
             // Reads the TimeZoneId setting; a missing or unknown id throws here, so the service
             // cannot be constructed without it.
             var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(configuration["TimeZoneId"]);
@@ -457,7 +459,7 @@ namespace GALREVAN.SFarmService.Business
         /// </summary>
         public async Task SendNotificationAsync(string title, string message)
         {
-            var url = "https://notifications.example/send-notification";
+            var url = _configuration["NotificationUrl"];
             var content = new StringContent(JsonConvert.SerializeObject(new { title, message }), System.Text.Encoding.UTF8, "application/json");
 
             try

@@ -1,0 +1,7 @@
+namespace GALREVAN.IndicatorService.Entities
+{
+    public enum ActionEvent
+    {
+        Create
+    }
+}
