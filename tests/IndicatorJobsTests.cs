@@ -46,10 +46,21 @@ namespace BackEnd.Tests
             };
         }
 
+        static IndicatorEntity[] BothDevices()
+        {
+            return [Reading(Device1Id, ("°C", null), ("%", null)), Reading(Device2Id, ("°C", null), ("pH", null))];
+        }
+
         static async Task<List<IndicatorEntity>> Filter(HttpClient client, IndicatorQueryModel query)
         {
             var response = await client.PostAsJsonAsync("/api/indicators/filter", query);
             return (await response.Content.ReadFromJsonAsync<Pagination<IndicatorEntity>>())!.Content.ToList();
+        }
+
+        static async Task<List<TrackingResponseModel>> Tracking(HttpClient client, IndicatorQueryModel query)
+        {
+            var response = await client.PostAsJsonAsync("/api/indicators/tracking", query);
+            return (await response.Content.ReadFromJsonAsync<List<TrackingResponseModel>>())!;
         }
 
         static Task<List<IndicatorEntity>> Site(HttpClient client, string siteId = SiteId)
@@ -109,8 +120,7 @@ namespace BackEnd.Tests
         public async Task SimulatesABatchWithinEachConfigsRange()
         {
             var client = Start();
-            var response = await client.PostAsJsonAsync($"/api/indicators/batch?applicationId={ApplicationId}",
-                new[] { Reading(Device1Id, ("°C", null), ("%", null)), Reading(Device2Id, ("°C", null), ("pH", null)) });
+            var response = await client.PostAsJsonAsync($"/api/indicators/batch?applicationId={ApplicationId}", BothDevices());
             Assert.Equal(2, (await response.Content.ReadFromJsonAsync<List<Guid>>())!.Count);
 
             var values = (await Site(client)).SelectMany(x => x.MetadataValues).ToList();
@@ -124,8 +134,7 @@ namespace BackEnd.Tests
         {
             var client = Start();
             await client.PutAsync("/api/indicators/exceed-threshold?exceedThreshold=true", null);
-            await client.PostAsJsonAsync($"/api/indicators/batch?applicationId={ApplicationId}",
-                new[] { Reading(Device1Id, ("°C", null), ("%", null)), Reading(Device2Id, ("°C", null), ("pH", null)) });
+            await client.PostAsJsonAsync($"/api/indicators/batch?applicationId={ApplicationId}", BothDevices());
 
             var values = (await Site(client)).SelectMany(x => x.MetadataValues).ToList();
             Assert.Equal(4, values.Count);
@@ -180,17 +189,17 @@ namespace BackEnd.Tests
         public async Task TracksASitesReadingsPerSecondAcrossDevices()
         {
             var client = Start();
-            var readings = new[] { Reading(Device1Id, ("°C", null), ("%", null)), Reading(Device2Id, ("°C", null), ("pH", null)) };
+            var readings = BothDevices();
             foreach (var reading in readings)
                 reading.CreatedOnDate = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc);
             await client.PostAsJsonAsync($"/api/indicators/batch?applicationId={ApplicationId}", readings);
 
             var query = new IndicatorQueryModel { ModuleId = SiteId, PageSize = 100, CurrentPage = 1 };
-            var group = Assert.Single((await (await client.PostAsJsonAsync("/api/indicators/tracking", query)).Content.ReadFromJsonAsync<List<TrackingResponseModel>>())!);
+            var group = Assert.Single(await Tracking(client, query));
             Assert.Equal(["Greenhouse sensor 1", "Greenhouse sensor 1", "Greenhouse sensor 2", "Greenhouse sensor 2"], group.ListMeasurementResult.Select(x => x.DeviceName).Order());
 
             query.ParameterId = Guid.Parse(TemperatureId);
-            group = Assert.Single((await (await client.PostAsJsonAsync("/api/indicators/tracking", query)).Content.ReadFromJsonAsync<List<TrackingResponseModel>>())!);
+            group = Assert.Single(await Tracking(client, query));
             Assert.Equal(["°C", "°C"], group.ListMeasurementResult.Select(x => x.ParameterSymbol));
         }
 
