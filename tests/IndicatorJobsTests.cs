@@ -127,6 +127,9 @@ namespace BackEnd.Tests
             Assert.Equal(4, values.Count);
             Assert.All(values, x => Assert.InRange(decimal.Parse(x.FieldValues!), Limit(x, "Min"), Limit(x, "Max")));
             Assert.False(File.Exists(Path.Combine(_folder, "events.jsonl")));
+
+            response = await client.PostAsJsonAsync($"/api/indicators/batch?applicationId={ApplicationId}", new[] { Reading("SN-001124617", ("°C", null)) });
+            Assert.False(response.IsSuccessStatusCode);
         }
 
         [Fact]
@@ -134,15 +137,15 @@ namespace BackEnd.Tests
         {
             var client = Start();
             await client.PutAsync("/api/indicators/exceed-threshold?exceedThreshold=true", null);
-            await client.PostAsJsonAsync($"/api/indicators/batch?applicationId={ApplicationId}", BothDevices());
+            await client.PostAsJsonAsync($"/api/indicators/batch?applicationId={ApplicationId}", new[] { Reading(Device1Id, ("°C", null), ("%", null), ("°C", null), ("%", null)), Reading(Device2Id, ("°C", null), ("pH", null)) });
 
             var values = (await Site(client)).SelectMany(x => x.MetadataValues).ToList();
-            Assert.Equal(4, values.Count);
+            Assert.Equal(6, values.Count);
             Assert.All(values, x => Assert.InRange(decimal.Parse(x.FieldValues!), Limit(x, "Max") * 0.9m, Limit(x, "Max") * 1.4m));
-            var breaches = values.Count(x => x.FieldValueTexts == "4");
-            var events = File.Exists(Path.Combine(_folder, "events.jsonl")) ? File.ReadAllLines(Path.Combine(_folder, "events.jsonl")) : [];
-            Assert.Equal(breaches, events.Length);
-            Assert.All(events, x => Assert.Equal(SiteId, JObject.Parse(x)["SiteId"]!.ToString()));
+            var breaches = values.Where(x => x.FieldValueTexts == "4").Select(x => (x.FieldDisplayName, decimal.Parse(x.FieldValues!)));
+            var events = File.Exists(Path.Combine(_folder, "events.jsonl")) ? File.ReadAllLines(Path.Combine(_folder, "events.jsonl")).Select(JObject.Parse).ToList() : [];
+            Assert.Equal(breaches.Order(), events.Select(x => ((string?)x["Name"], (decimal)x["MeasurementValue"]!)).Order());
+            Assert.All(events, x => Assert.Equal(SiteId, x["SiteId"]!.ToString()));
         }
 
         [Fact]
@@ -150,7 +153,10 @@ namespace BackEnd.Tests
         {
             var client = Start();
             var batch = new[] { Reading(Device2Id, ("°C", null)) };
+            var replay = Reading("SN-404", ("°C", "20"));
+            replay.ModuleId = "elsewhere";
             var started = DateTime.UtcNow;
+            var replaying = client.PostAsJsonAsync("/api/indicators/job?interval=30", new[] { replay });
             var response = await client.PostAsJsonAsync($"/api/indicators/job?interval=30&applicationId={ApplicationId}", batch);
             var ids = await response.Content.ReadFromJsonAsync<List<Guid>>();
 
@@ -159,6 +165,7 @@ namespace BackEnd.Tests
             var stored = await Site(client);
             Assert.Equal(2, stored.Count);
             Assert.True(stored[0].CreatedOnDate - stored[1].CreatedOnDate >= TimeSpan.FromSeconds(29));
+            Assert.Equal(2, (await (await replaying).Content.ReadFromJsonAsync<List<Guid>>())!.Distinct().Count());
 
             response = await client.PostAsJsonAsync($"/api/indicators/job?interval=61&applicationId={ApplicationId}", batch);
             Assert.Empty((await response.Content.ReadFromJsonAsync<List<Guid>>())!);
@@ -212,9 +219,10 @@ namespace BackEnd.Tests
             await client.PostAsJsonAsync($"/api/indicators/batch?applicationId={ApplicationId}", new[] { old });
             Assert.Equal("null", await client.GetStringAsync($"/api/indicators/tracking/last?siteId={SiteId}"));
 
-            await client.PostAsJsonAsync($"/api/indicators?applicationId={ApplicationId}", Reading("SN-001124617", ("°C", "20")));
+            // EC has neither Min nor Max.
+            await client.PostAsJsonAsync($"/api/indicators?applicationId={ApplicationId}", Reading("SN-001124617", ("°C", "20"), ("EC", "2")));
             var last = await client.GetFromJsonAsync<TrackingResponseModel>($"/api/indicators/tracking/last?siteId={SiteId}");
-            Assert.Equal(20, Assert.Single(last!.ListMeasurementResult).MeasurementValue);
+            Assert.Equal([(20m, 0m, 40m), (2m, null, null)], last!.ListMeasurementResult.Select(x => (x.MeasurementValue, x.Min, x.Max)));
         }
 
         [Fact]

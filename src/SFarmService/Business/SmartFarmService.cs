@@ -140,12 +140,11 @@ namespace GALREVAN.SFarmService.Business
             return await base.CreateAsync(indicator, applicationId);
         }
         /// <summary>
-        /// Records an alarm event for the first value rated BeneathThreshold or ExceedThreshold; it
-        /// returns quietly when there is no such value or when ModuleId or ObjectId is not a Guid.
+        /// Records an alarm event for the given value rated BeneathThreshold or ExceedThreshold; it
+        /// returns quietly when ModuleId or ObjectId is not a Guid.
         /// </summary>
-        private async Task CreateEventsAsync(Guid? applicationId, IndicatorEntity indicator)
+        private async Task CreateEventsAsync(Guid? applicationId, IndicatorEntity indicator, MetadataValue parameterEvent)
         {
-            var parameterEvent = indicator.MetadataValues.FirstOrDefault(x => x.FieldValueTexts == ((int)ThresholdStatus.BeneathThreshold).ToString() || x.FieldValueTexts == ((int)ThresholdStatus.ExceedThreshold).ToString());
             Guid.TryParse(indicator.ModuleId, out Guid SiteId);
             Guid.TryParse(indicator.ObjectId, out Guid DeviceId);
             decimal measurementValue = 0;
@@ -195,10 +194,11 @@ namespace GALREVAN.SFarmService.Business
 
                 Console.WriteLine($"Job chạy mỗi {delayTime} giây.");
 
-                // The same entity objects are reused for every batch, so the timestamps are
+                // The same entity objects are reused for every batch, so the Id and timestamps are
                 // refreshed before each save.
                 foreach (var ce in indicators)
                 {
+                    ce.Id = Guid.NewGuid();
                     ce.CreatedOnDate = _dateTimeConverter.ConvertNowToUtc();
                     ce.LastModifiedOnDate = _dateTimeConverter.ConvertNowToUtc();
                 }
@@ -221,7 +221,7 @@ namespace GALREVAN.SFarmService.Business
         }
         /// <summary>
         /// Simulates readings: each value with a threshold config gets a random number, so incoming
-        /// FieldValues are overwritten. Any exception yields an empty list, and nothing is saved.
+        /// FieldValues are overwritten. Any exception reaches the caller, and nothing is saved.
         /// </summary>
         public override async Task<IList<Guid>> CreateAsync(IList<IndicatorEntity> indicators, Guid? applicationId = null)
         {
@@ -255,7 +255,7 @@ namespace GALREVAN.SFarmService.Business
                                     {
                                         var random = new Random();
                                         // Uniform in [Min, Max); a null Min or Max makes the cast
-                                        // throw, which the outer catch turns into an empty result.
+                                        // throw, which ends the batch.
                                         var randomDecimal = random.NextDouble() * (double)(getThresholdConfig.Max - getThresholdConfig.Min) + (double)getThresholdConfig.Min;
 
                                         if (await _cacheService.Get<bool>("SetExceedThreshold"))
@@ -323,7 +323,7 @@ namespace GALREVAN.SFarmService.Business
                                             await Task.Run(async () =>
                                             {
                                                 await SendNotificationAsync("telegram", $"Cảnh báo\nDữ liệu đã vượt ngưỡng\n<b>Tên thiết bị</b>: {indicator.ObjectName}\n<b>Chỉ số</b>: {indicatorValue.FieldValues}");
-                                                await CreateEventsAsync(applicationId, indicator);
+                                                await CreateEventsAsync(applicationId, indicator, indicatorValue);
                                             });
                                         }
                                     }
@@ -340,7 +340,7 @@ namespace GALREVAN.SFarmService.Business
             catch (Exception)
             {
 
-                return new List<Guid>();
+                throw;
             }
         }
 
@@ -405,13 +405,14 @@ namespace GALREVAN.SFarmService.Business
                             // response.
                             if (indicatorValue?.FieldSelectionValues?.Any() == true)
                             {
-                                measurementResult.Min = decimal.Parse(indicatorValue.FieldSelectionValues.Where(w => w.Key == "Min")?.FirstOrDefault()?.Value, CultureInfo.InvariantCulture);
-                                measurementResult.Max = decimal.Parse(indicatorValue.FieldSelectionValues.Where(w => w.Key == "Max")?.FirstOrDefault()?.Value, CultureInfo.InvariantCulture);
+                                // A config without Min or Max stores it empty; it reads back as null.
+                                measurementResult.Min = indicatorValue.FieldSelectionValues.Where(w => w.Key == "Min")?.FirstOrDefault()?.Value is { Length: > 0 } min ? decimal.Parse(min, CultureInfo.InvariantCulture) : null;
+                                measurementResult.Max = indicatorValue.FieldSelectionValues.Where(w => w.Key == "Max")?.FirstOrDefault()?.Value is { Length: > 0 } max ? decimal.Parse(max, CultureInfo.InvariantCulture) : null;
                                 measurementResult.MeasurementFrequency = decimal.Parse(indicatorValue.FieldSelectionValues.Where(w => w.Key == "MeasurementFrequency")?.FirstOrDefault()?.Value, CultureInfo.InvariantCulture);
                                 measurementResult.ThresholdMin = decimal.Parse(indicatorValue.FieldSelectionValues.Where(w => w.Key == "ThresholdMin")?.FirstOrDefault()?.Value, CultureInfo.InvariantCulture);
                                 measurementResult.ThresholdMax = decimal.Parse(indicatorValue.FieldSelectionValues.Where(w => w.Key == "ThresholdMax")?.FirstOrDefault()?.Value, CultureInfo.InvariantCulture);
 
-                                // Any missing key makes decimal.Parse throw.
+                                // Any other missing key makes decimal.Parse throw.
                                 indicatorResponse.ListMeasurementResult.Add(measurementResult);
                             }
                         }

@@ -12,10 +12,10 @@ namespace GALREVAN.IndicatorService.Business.Models
         public string? ParameterSymbol { get; set; }
         public int ThresholdStatus { get; set; }
         public decimal MeasurementValue { get; set; }
-        public decimal Min { get; set; }
+        public decimal? Min { get; set; }
         public decimal ThresholdMin { get; set; }
         public decimal ThresholdMax { get; set; }
-        public decimal Max { get; set; }
+        public decimal? Max { get; set; }
         public decimal MeasurementFrequency { get; set; }
     }
 }
