@@ -112,7 +112,7 @@ namespace GALREVAN.SFarmService.Business
                             // Jumping here skips the softer checks but still runs the notification
                             // step and stores the threshold snapshot.
                             End:
-                                if (indicatorValue.FieldValueTexts != "0" && indicator.ObjectId == "SN-001124616")
+                                if (indicatorValue.FieldValueTexts != ((int)ThresholdStatus.Normal).ToString() && indicator.ObjectId == "SN-001124616")
                                 {
                                     await SendNotificationAsync("telegram", $"Cảnh báo\nDữ liệu đã vượt ngưỡng\n<b>Tên thiết bị</b>: {indicator.ObjectName}\n<b>Chỉ số</b>: {indicatorValue.FieldValues}");
                                 }
