@@ -186,13 +186,12 @@ namespace GALREVAN.SFarmService.Business
         {
             var result = new List<Guid>();
             int nodeNumber = 60 / interval;
-            int delayTime = interval;
 
             for (int i = 0; i < nodeNumber; i++)
             {
-                await Task.Delay(TimeSpan.FromSeconds(delayTime));
+                await Task.Delay(TimeSpan.FromSeconds(interval));
 
-                Console.WriteLine($"Job chạy mỗi {delayTime} giây.");
+                Console.WriteLine($"Job chạy mỗi {interval} giây.");
 
                 // The same entity objects are reused for every batch, so the Id and timestamps are
                 // refreshed before each save.
@@ -263,8 +262,8 @@ namespace GALREVAN.SFarmService.Business
                                             // In exceed mode the range is 0.9 to 1.4 times Max.
                                             // For Max 40 that is 36 to 56, so most values rate
                                             // ExceedThreshold and some rate HighThreshold.
-                                            var minRandomValue = (double)getThresholdConfig!.Max * 0.9;
-                                            var maxRandomValue = (double)getThresholdConfig!.Max * 1.4;
+                                            var minRandomValue = (double)getThresholdConfig.Max * 0.9;
+                                            var maxRandomValue = (double)getThresholdConfig.Max * 1.4;
                                             randomDecimal = random.NextDouble() * (maxRandomValue - minRandomValue) + minRandomValue;
                                         }
 
@@ -346,8 +345,7 @@ namespace GALREVAN.SFarmService.Business
 
         public override async Task<Pagination<IndicatorEntity>> FilterIndicators(IndicatorQueryModel queryModel)
         {
-            var pagination = await base.FilterIndicators(queryModel);
-            return pagination;
+            return await base.FilterIndicators(queryModel);
         }
 
         /// <summary>
@@ -446,11 +444,10 @@ namespace GALREVAN.SFarmService.Business
             {
                 foreach (var re in res)
                 {
-                    var ifPH = re.ListMeasurementResult.Where(w => w.ParameterId == queryModel.ParameterId.ToString());
-                    re.ListMeasurementResult = ifPH.ToList();
+                    re.ListMeasurementResult = re.ListMeasurementResult.Where(w => w.ParameterId == queryModel.ParameterId.ToString()).ToList();
                 }
             }
-            return res.ToList();
+            return res;
         }
 
 
