@@ -195,11 +195,11 @@ namespace GALREVAN.SFarmService.Business
 
                 // The same entity objects are reused for every batch, so the Id and timestamps are
                 // refreshed before each save.
-                foreach (var ce in indicators)
+                foreach (var indicator in indicators)
                 {
-                    ce.Id = Guid.NewGuid();
-                    ce.CreatedOnDate = _dateTimeConverter.ConvertNowToUtc();
-                    ce.LastModifiedOnDate = _dateTimeConverter.ConvertNowToUtc();
+                    indicator.Id = Guid.NewGuid();
+                    indicator.CreatedOnDate = _dateTimeConverter.ConvertNowToUtc();
+                    indicator.LastModifiedOnDate = _dateTimeConverter.ConvertNowToUtc();
                 }
 
                 var idIndicators = await CreateAsync(indicators, applicationId);
@@ -234,28 +234,28 @@ namespace GALREVAN.SFarmService.Business
 
                         // ObjectId must be a Guid here, unlike the single-item CreateAsync, which
                         // looks the device up by serial.
-                        var getDeviceBySerial = await _deviceService.GetByIdAsync(Guid.Parse(indicator.ObjectId));
-                        if (getDeviceBySerial != null)
+                        var getDeviceById = await _deviceService.GetByIdAsync(Guid.Parse(indicator.ObjectId));
+                        if (getDeviceById != null)
                         {
                             // Gives each reading a new Id, so a reused entity is stored as a new
                             // record on every job batch.
                             indicator.Id = Guid.NewGuid();
-                            indicator.ModuleId = getDeviceBySerial.SiteId.ToString();
-                            indicator.ModuleName = getDeviceBySerial.SiteName;
-                            indicator.ObjectName = getDeviceBySerial.Name;
+                            indicator.ModuleId = getDeviceById.SiteId.ToString();
+                            indicator.ModuleName = getDeviceById.SiteName;
+                            indicator.ObjectName = getDeviceById.Name;
                             if (indicator.MetadataValues.Any())
                             {
                                 foreach (var indicatorValue in indicator.MetadataValues)
                                 {
                                     indicatorValue.FieldValueTexts = ((int)ThresholdStatus.Normal).ToString();
 
-                                    var getThresholdConfig = getDeviceBySerial.ThresholdConfigObjs.FirstOrDefault(w => w.ParameterSymbol == indicatorValue.FieldName);
+                                    var getThresholdConfig = getDeviceById.ThresholdConfigObjs.FirstOrDefault(w => w.ParameterSymbol == indicatorValue.FieldName);
                                     if (getThresholdConfig != null)
                                     {
                                         var random = new Random();
                                         // Uniform in [Min, Max); a null Min or Max makes the cast
                                         // throw, which ends the batch.
-                                        var randomDecimal = random.NextDouble() * (double)(getThresholdConfig.Max - getThresholdConfig.Min) + (double)getThresholdConfig.Min;
+                                        var randomValue = random.NextDouble() * (double)(getThresholdConfig.Max - getThresholdConfig.Min) + (double)getThresholdConfig.Min;
 
                                         if (await _cacheService.Get<bool>("SetExceedThreshold"))
                                         {
@@ -264,15 +264,15 @@ namespace GALREVAN.SFarmService.Business
                                             // ExceedThreshold and some rate HighThreshold.
                                             var minRandomValue = (double)getThresholdConfig.Max * 0.9;
                                             var maxRandomValue = (double)getThresholdConfig.Max * 1.4;
-                                            randomDecimal = random.NextDouble() * (maxRandomValue - minRandomValue) + minRandomValue;
+                                            randomValue = random.NextDouble() * (maxRandomValue - minRandomValue) + minRandomValue;
                                         }
 
                                         // The stored text is rounded to one decimal and uses a dot
                                         // so it parses back with the invariant culture; the rating
                                         // below uses the unrounded value.
-                                        indicatorValue.FieldValues = ((decimal)Math.Round(randomDecimal, 1)).ToString().Replace(",", ".");
+                                        indicatorValue.FieldValues = ((decimal)Math.Round(randomValue, 1)).ToString().Replace(",", ".");
 
-                                        var indicatorRealValue = (decimal)randomDecimal;
+                                        var indicatorRealValue = (decimal)randomValue;
 
                                         indicatorValue.Id = getThresholdConfig.ParameterId;
                                         if (getThresholdConfig.Min != null)
